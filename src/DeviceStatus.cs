@@ -1,0 +1,11 @@
+namespace HardwareAgentAdmin
+{
+    public enum DeviceStatus
+    {
+        STARTING,
+        RUNNING,
+        FAULTED,
+        STOPPING,
+        STOPPED
+    }
+}

@@ -1,0 +1,8 @@
+namespace HardwareAgentAdmin
+{
+    public enum HardwareDevice
+    {
+        AT10Ki,
+        AT10K
+    }
+}
