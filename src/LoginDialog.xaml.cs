@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using HardwareAgent;
 using HABusinessLogic;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

@@ -2,7 +2,7 @@ using DataModel;
 using HABusinessLogic;
 using HADataModel;
 using HelperLibrary;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
