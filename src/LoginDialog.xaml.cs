@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using HelperLibrary;
 using System.Collections.Generic;
+using System.Text;
 using DataModel;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -41,9 +42,8 @@ namespace HardwareAgentAdmin
             {
                 this.txtEbApiUrl.Text = this.Settings.EbApiUrl;
 
-                // Replace with the shared encryption key and vector.
-                byte[] key = new byte[24];
-                byte[] vector = new byte[8];
+                byte[] key = Encoding.ASCII.GetBytes("REPLACE_WITH_24_BYTE_KEY");
+                byte[] vector = Encoding.ASCII.GetBytes("IV_8BYTE");
                 Encryption util = new Encryption(key, vector);
 
                 if (!String.IsNullOrEmpty(this.Settings.Username))
@@ -79,9 +79,8 @@ namespace HardwareAgentAdmin
                 var username = txtUsername.Text.Trim();
                 var password = pwdPassword.Password.Trim();
 
-                // Replace with the shared encryption key and vector.
-                byte[] key = new byte[24];
-                byte[] vector = new byte[8];
+                byte[] key = Encoding.ASCII.GetBytes("REPLACE_WITH_24_BYTE_KEY");
+                byte[] vector = Encoding.ASCII.GetBytes("IV_8BYTE");
                 Encryption encryptUtil = new Encryption(key, vector);
 
                 this.Settings.AddOrUpdateAppSetting("Username", encryptUtil.EncryptStr(username));
