@@ -189,10 +189,11 @@ namespace HardwareAgentAdmin
                 {
                     this.SettingsObj.Settings[Key_AutoStartInterval] = "10";
                 }
-                // int.TryParse sets val to 0 on failure, overwriting this 10. A value that does
-                // not parse therefore reads as 0, not 10.
-                int val = 10;
-                int.TryParse(SettingsObj.Settings[Key_AutoStartInterval], out val);
+                // A value that does not parse reads as 10.
+                if (!int.TryParse(SettingsObj.Settings[Key_AutoStartInterval], out int val))
+                {
+                    val = 10;
+                }
                 return val;
             }
         }

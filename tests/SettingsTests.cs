@@ -64,5 +64,14 @@ namespace HardwareAgentAdmin.Tests
             Assert.False(settings.GetAutoStartup("6"));
             Assert.False(settings.GetAutoStartup("7"));
         }
+
+        [Fact]
+        public void AutoStartIntervalThatDoesNotParseReadsAsTen()
+        {
+            Settings settings = Load();
+            settings.AddOrUpdateAppSetting(Settings.Key_AutoStartInterval, "soon");
+
+            Assert.Equal(10, settings.AutoStartInterval);
+        }
     }
 }
