@@ -352,6 +352,7 @@ namespace HardwareAgentAdmin
                         if (availableIntegration.IsActive && ConnectorUC.IsIntegrationSupported(availableIntegration.DeviceName))
                         {
                             ConnectorUC connectorUC = new ConnectorUC(availableIntegration, Settings);
+                            connectorUC.WriteOutUC += (s, args) => WriteOut(args.Message);
                             splConnectors.Children.Add(connectorUC);
                         }
                     }
