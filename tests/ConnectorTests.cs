@@ -20,6 +20,18 @@ namespace HardwareAgentAdmin.Tests
         private readonly List<DeviceStatus> statuses = new List<DeviceStatus>();
         private readonly List<string> faults = new List<string>();
 
+        /// <summary>
+        /// A device name of each connector and each Gemalto start path.
+        /// </summary>
+        public static TheoryData<string> DeviceNames = new TheoryData<string>
+        {
+            "AT10K Document Reader",
+            "CR5400 Document Reader",
+            "Sytaria Temperature Scanner",
+            "Printer",
+            "DS457 Document Scanner",
+        };
+
         public void Dispose()
         {
             HardwareIntegrationBase.DeviceConnected = true;
@@ -101,11 +113,7 @@ namespace HardwareAgentAdmin.Tests
         }
 
         [Theory]
-        [InlineData("AT10K Document Reader")]
-        [InlineData("CR5400 Document Reader")]
-        [InlineData("Sytaria Temperature Scanner")]
-        [InlineData("Printer")]
-        [InlineData("DS457 Document Scanner")]
+        [MemberData(nameof(DeviceNames))]
         public void StartRunsAndStopStops(string deviceName)
         {
             HardwareConnector connector = this.Create(deviceName);
@@ -200,11 +208,7 @@ namespace HardwareAgentAdmin.Tests
         }
 
         [Theory]
-        [InlineData("AT10K Document Reader")]
-        [InlineData("CR5400 Document Reader")]
-        [InlineData("Sytaria Temperature Scanner")]
-        [InlineData("Printer")]
-        [InlineData("DS457 Document Scanner")]
+        [MemberData(nameof(DeviceNames))]
         public void DeviceErrorFaultsAndStops(string deviceName)
         {
             HardwareConnector connector = this.Create(deviceName);
