@@ -71,20 +71,18 @@ namespace HardwareAgentAdmin.Tests
         /// </summary>
         private Dictionary<string, string> Config(string logLevel = "4")
         {
-            var settings = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 { "APIURIRoot", "https://cloud.example.com/api" },
                 { "OrganizationSys", "101" },
                 { "LogFilePath", this.logPath },
                 { "LogLevel", logLevel },
+                { "IntegrationID", Guid.NewGuid().ToString() },
+                { "Networkable", false.ToString() },
+                { "HardwareIntegrationDeviceSys", "11" },
+                { "HardwareIntegrationSys", "1" },
+                { "IntegrationName", "Front Desk" },
             };
-            var settingsDic = new Dictionary<string, string>(settings);
-            settingsDic.Add("IntegrationID", Guid.NewGuid().ToString());
-            settingsDic.Add("Networkable", false.ToString());
-            settingsDic.Add("HardwareIntegrationDeviceSys", "11");
-            settingsDic.Add("HardwareIntegrationSys", "1");
-            settingsDic.Add("IntegrationName", "Front Desk");
-            return settingsDic;
         }
 
         private static void WaitFor(Func<bool> condition)
