@@ -94,6 +94,7 @@ namespace HardwareAgentAdmin
                 _hardwareIntegrationName = configSettings["IntegrationName"];
                 _hardwareIntegrationID = Guid.Parse(configSettings["IntegrationID"]);
                 _networkable = bool.Parse(configSettings["Networkable"]);
+                string apiUrlRoot = configSettings["APIURIRoot"];
 
                 // ForwardToKiosk is optional and defaults to false. When the key is present, its
                 // value must parse as a bool.
@@ -104,13 +105,13 @@ namespace HardwareAgentAdmin
                 }
                 integration = new IntegrationGemalto(_orgSys, _hardwareDeviceSys, _hardwareIntegrationSys, _hardwareIntegrationName, _hardwareIntegrationID, deviceType, false, forwardToKiosk);
 
-                // A scanner left running is stopped before reinitialising. For AT10K and QS2000
-                // this only marks STOPPING and does not call Shutdown, because that is normally
-                // done by the poll loop.
+                // A scanner left running is shut down before reinitialising, and the start goes on
+                // from STARTING.
                 if (integration.IsGemaltoScannerRunning())
                 {
                     WriteOut("Hardware device already running, attempting to restart");
-                    Stop();
+                    DoStop();
+                    Status = DeviceStatus.STARTING;
                 }
 
                 // Initialisation is retried once, giving two attempts in all.
@@ -128,9 +129,7 @@ namespace HardwareAgentAdmin
                     integration.DeviceMessage += Integration_DeviceMessage;
                     integration.PushSend += Integration_PushSend;
                     integration.SetSettings();
-                    // APIURIRoot is read only on this path, so its absence surfaces as a start
-                    // fault only after the device has initialised.
-                    integration.ApiUrlRoot = configSettings["APIURIRoot"];
+                    integration.ApiUrlRoot = apiUrlRoot;
                     if (forwardToKiosk)
                     {
                         integration.UtilityServiceClientManager = new AppUtilityServiceClientManager
@@ -235,9 +234,12 @@ namespace HardwareAgentAdmin
             {
                 WriteOut("EstablishConnectionAsync() called.");
             }
-            // If Stop has already set STOPPING before this line runs, it is overwritten here and
-            // the loop keeps polling.
-            Status = DeviceStatus.RUNNING;
+            // A Stop that came before this line has set STOPPING, which is kept, so the loop does
+            // not run and the device is shut down below.
+            if (Status == DeviceStatus.STARTING)
+            {
+                Status = DeviceStatus.RUNNING;
+            }
             while (Status == DeviceStatus.RUNNING)
             {
                 // The sleep comes before each request, so the first poll happens about one second

@@ -191,18 +191,31 @@ namespace HardwareAgentAdmin.Tests
         [Fact]
         public void ReaderLeftRunningIsRestarted()
         {
-            HardwareConnector first = this.Create("CR5400 Document Reader");
-            Dictionary<string, string> config = this.Config();
-            config.Remove("APIURIRoot");
-            first.Start(config);
-            Assert.Equal(DeviceStatus.FAULTED, first.Status);
+            HardwareConnector first = this.Create("AT10K Document Reader");
+            first.Start(this.Config());
+            WaitFor(() => first.Status == DeviceStatus.RUNNING);
 
-            HardwareConnector second = this.Create("CR5400 Document Reader");
+            HardwareConnector second = this.Create("AT10K Document Reader");
             second.Start(this.Config());
-            Assert.Equal(DeviceStatus.RUNNING, second.Status);
+            WaitFor(() => second.Status == DeviceStatus.RUNNING);
+            Assert.True(((IntegrationGemalto)IntegrationOf(second)).IsGemaltoScannerRunning());
             second.Stop();
+            first.Stop();
+            WaitFor(() => first.Status == DeviceStatus.STOPPED && second.Status == DeviceStatus.STOPPED);
 
             Assert.Contains("Hardware device already running, attempting to restart", this.ReadLog());
+        }
+
+        [Fact]
+        public void StopBeforePollingBeginsStopsPolledReader()
+        {
+            HardwareConnector connector = this.Create("QS2000 Document Reader");
+
+            connector.Start(this.Config());
+            connector.Stop();
+            WaitFor(() => connector.Status == DeviceStatus.STOPPED);
+
+            Assert.False(((IntegrationGemalto)IntegrationOf(connector)).IsGemaltoScannerRunning());
         }
 
         [Theory]
