@@ -81,6 +81,7 @@ namespace HardwareAgentAdmin
 
             try
             {
+                StopConnectors(false);
                 splConnectors.Children.Clear();
 
                 if (string.IsNullOrWhiteSpace(Settings.OrganizationSys)
@@ -98,8 +99,6 @@ namespace HardwareAgentAdmin
 
                 await Task.Yield();
 
-                StopConnectors(false);
-
                 byte[] key = Encoding.ASCII.GetBytes("REPLACE_WITH_24_BYTE_KEY");
                 byte[] iV = Encoding.ASCII.GetBytes("IV_8BYTE");
                 Encryption encryptions = new Encryption(key, iV);
@@ -113,7 +112,7 @@ namespace HardwareAgentAdmin
                 {
                     WriteOut("Exception in DoWindowLoad(): " + tokens.JWT);
                     WriteOut("Retrying login");
-                    Thread.Sleep(15000);
+                    await Task.Delay(15000);
                     tokens = BLHardwareIntegration.GetJwtTokens(encryptions.DecryptStr(Settings.Username), encryptions.DecryptStr(Settings.Password));
                     if (tokens == null)
                     {
@@ -157,18 +156,21 @@ namespace HardwareAgentAdmin
         {
             try
             {
+                autoStartConnectors.Clear();
+                autoStartRetries.Clear();
                 foreach (ConnectorUC cnct in splConnectors.Children)
                 {
                     if (Settings.GetAutoStartup(cnct.IntegrationSys))
                     {
                         cnct.chkAutoStart.IsChecked = true;
                         autoStartConnectors.Add(cnct);
-                        if (autoStartTimer == null)
+                        if (autoStartConnectors.Count == 1)
                         {
                             Dispatcher.Invoke(() =>
                             {
                                 lblStatus.Content = "Attempting to start hardware...";
                             });
+                            autoStartTimer?.Dispose();
                             autoStartTimer = new System.Threading.Timer(AutoStartTimer_Elapsed, null, Settings.AutoStartInterval * 1000, -1);
                         }
 
