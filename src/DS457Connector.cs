@@ -137,7 +137,7 @@ namespace HardwareAgentAdmin
                 Status = DeviceStatus.STOPPING;
                 try
                 {
-                    if (integration.Shutdown())
+                    if (integration == null || integration.Shutdown())
                     {
                         Status = DeviceStatus.STOPPED;
                     }

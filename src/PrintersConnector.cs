@@ -48,9 +48,7 @@ namespace HardwareAgentAdmin
                 _hardwareIntegrationID = Guid.Parse(configSettings["IntegrationID"]);
                 _networkable = bool.Parse(configSettings["Networkable"]);
 
-                // The trailing false is the last constructor argument. Networkable is parsed above
-                // but not passed on.
-                integration = new IntegrationPrinters(_orgSys, _hardwareDeviceSys, _hardwareIntegrationSys, _hardwareIntegrationName, _hardwareIntegrationID, false);
+                integration = new IntegrationPrinters(_orgSys, _hardwareDeviceSys, _hardwareIntegrationSys, _hardwareIntegrationName, _hardwareIntegrationID, _networkable);
 
                 // The handler is wired before Initialise so that errors raised during
                 // initialisation are reported.
@@ -113,9 +111,8 @@ namespace HardwareAgentAdmin
                 Status = DeviceStatus.STOPPING;
                 try
                 {
-                    // If Start failed before integration was created, this call throws
-                    // NullReferenceException and is reported as a Stop fault.
-                    if (integration.Shutdown())
+                    // If Start failed before integration was created, there is nothing to shut down.
+                    if (integration == null || integration.Shutdown())
                     {
                         Status = DeviceStatus.STOPPED;
                     }

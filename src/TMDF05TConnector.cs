@@ -49,8 +49,7 @@ namespace HardwareAgentAdmin
                 _hardwareIntegrationID = Guid.Parse(configSettings["IntegrationID"]);
                 _networkable = bool.Parse(configSettings["Networkable"]);
 
-                // Networkable is parsed above but false is passed here instead.
-                integration = new IntegrationTMDF05T(_orgSys, _hardwareDeviceSys, _hardwareIntegrationSys, _hardwareIntegrationName, _hardwareIntegrationID, false);
+                integration = new IntegrationTMDF05T(_orgSys, _hardwareDeviceSys, _hardwareIntegrationSys, _hardwareIntegrationName, _hardwareIntegrationID, _networkable);
                 // Both handlers are attached before Initialise so that messages raised during
                 // initialisation are observed.
                 integration.DeviceMessage += Integration_DeviceMessage;
@@ -124,7 +123,7 @@ namespace HardwareAgentAdmin
                 Status = DeviceStatus.STOPPING;
                 try
                 {
-                    if (integration.Shutdown())
+                    if (integration == null || integration.Shutdown())
                     {
                         Status = DeviceStatus.STOPPED;
                     }
