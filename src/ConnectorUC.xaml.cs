@@ -283,16 +283,18 @@ namespace HardwareAgentAdmin
                             LastSentEmail = DateTime.Now;
                             try
                             {
-                                var MyMail = new System.Net.Mail.SmtpClient(Settings.SmtpServer);
-                                MyMail.UseDefaultCredentials = false;
-                                MyMail.Credentials = new System.Net.NetworkCredential(Settings.SmtpUsername, Settings.SmtpPassword);
-                                MyMail.EnableSsl = true;
-                                System.Net.Mail.MailMessage Message = new System.Net.Mail.MailMessage();
-                                Message.From = new System.Net.Mail.MailAddress("alerts@sytaria.com");
-                                Message.To.Add(Settings.SmtpUsername);
-                                Message.Body = message;
-                                Message.Subject = "Hardware Device Error";
-                                MyMail.Send(Message);
+                                using (var MyMail = new System.Net.Mail.SmtpClient(Settings.SmtpServer))
+                                using (System.Net.Mail.MailMessage Message = new System.Net.Mail.MailMessage())
+                                {
+                                    MyMail.UseDefaultCredentials = false;
+                                    MyMail.Credentials = new System.Net.NetworkCredential(Settings.SmtpUsername, Settings.SmtpPassword);
+                                    MyMail.EnableSsl = true;
+                                    Message.From = new System.Net.Mail.MailAddress("alerts@sytaria.com");
+                                    Message.To.Add(Settings.SmtpUsername);
+                                    Message.Body = message;
+                                    Message.Subject = "Hardware Device Error";
+                                    MyMail.Send(Message);
+                                }
                             }
                             catch (Exception mailEx)
                             {
