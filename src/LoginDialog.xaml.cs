@@ -77,7 +77,7 @@ namespace HardwareAgentAdmin
 
 
                 var username = txtUsername.Text.Trim();
-                var password = pwdPassword.Password.Trim();
+                var password = pwdPassword.Password;
 
                 byte[] key = Encoding.ASCII.GetBytes("REPLACE_WITH_24_BYTE_KEY");
                 byte[] vector = Encoding.ASCII.GetBytes("IV_8BYTE");

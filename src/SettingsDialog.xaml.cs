@@ -87,7 +87,7 @@ namespace HardwareAgentAdmin
         {
             this.Settings.AddOrUpdateAppSetting("SmtpServer", txtSmtpServer.Text.Trim());
             this.Settings.AddOrUpdateAppSetting("SmtpUsername", txtSmtpUsername.Text.Trim());
-            this.Settings.AddOrUpdateAppSetting("SmtpPassword", txtSmtpPassword.Text.Trim());
+            this.Settings.AddOrUpdateAppSetting("SmtpPassword", txtSmtpPassword.Text);
             this.Settings.AddOrUpdateAppSetting("LogFilePath", txtLogFilePath.Text.Trim());
 
             if (cmbLogLevel.SelectedItem is ComboBoxItem selectedLogLevel)
