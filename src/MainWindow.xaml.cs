@@ -67,9 +67,9 @@ namespace HardwareAgentAdmin
                 Settings.LoadSettings();
                 LogFilePath = Settings.LogFilePath;
             }
-            catch (Exception aggEx)
+            catch (Exception ex)
             {
-                MessageBox.Show("Exception thrown while getting settings: " + aggEx.ToStringRecursive(), "Exception during Login", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Exception thrown while getting settings: " + ex.ToStringRecursive(), "Exception during Login", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
             DoWindowLoadAsync();
@@ -100,10 +100,10 @@ namespace HardwareAgentAdmin
                 await Task.Yield();
 
                 byte[] key = Encoding.ASCII.GetBytes("REPLACE_WITH_24_BYTE_KEY");
-                byte[] iV = Encoding.ASCII.GetBytes("IV_8BYTE");
-                Encryption encryptions = new Encryption(key, iV);
+                byte[] vector = Encoding.ASCII.GetBytes("IV_8BYTE");
+                Encryption encryption = new Encryption(key, vector);
 
-                Tokens tokens = BLHardwareIntegration.GetJwtTokens(encryptions.DecryptStr(Settings.Username), encryptions.DecryptStr(Settings.Password));
+                Tokens tokens = BLHardwareIntegration.GetJwtTokens(encryption.DecryptStr(Settings.Username), encryption.DecryptStr(Settings.Password));
                 if (tokens == null)
                 {
                     throw new Exception("Could not retrieve JWT tokens");
@@ -113,7 +113,7 @@ namespace HardwareAgentAdmin
                     WriteOut("Exception in DoWindowLoad(): " + tokens.JWT);
                     WriteOut("Retrying login");
                     await Task.Delay(15000);
-                    tokens = BLHardwareIntegration.GetJwtTokens(encryptions.DecryptStr(Settings.Username), encryptions.DecryptStr(Settings.Password));
+                    tokens = BLHardwareIntegration.GetJwtTokens(encryption.DecryptStr(Settings.Username), encryption.DecryptStr(Settings.Password));
                     if (tokens == null)
                     {
                         throw new Exception("Could not retrieve JWT tokens");
@@ -171,7 +171,7 @@ namespace HardwareAgentAdmin
                                 lblStatus.Content = "Attempting to start hardware...";
                             });
                             autoStartTimer?.Dispose();
-                            autoStartTimer = new System.Threading.Timer(AutoStartTimer_Elapsed, null, Settings.AutoStartInterval * 1000, -1);
+                            autoStartTimer = new System.Threading.Timer(AutoStartTimer_Elapsed, null, Settings.AutoStartInterval * 1000, Timeout.Infinite);
                         }
 
                         cnct.IsEnabled = false;
@@ -191,10 +191,10 @@ namespace HardwareAgentAdmin
         {
             Dispatcher.Invoke(() =>
             {
-                bool flag;
+                bool startNow;
                 try
                 {
-                    flag = false;
+                    startNow = false;
                     if (autoStartConnectors.Count > 0)
                     {
                         ConnectorUC cnct = autoStartConnectors[0];
@@ -217,7 +217,7 @@ namespace HardwareAgentAdmin
                                     autoStartRetries[cnct.IntegrationSys]++;
                                     autoStartConnectors.RemoveAt(0);
                                     autoStartConnectors.Add(cnct);
-                                    flag = true;
+                                    startNow = true;
                                 }
                             }
                             else
@@ -225,10 +225,10 @@ namespace HardwareAgentAdmin
                                 autoStartRetries.Add(cnct.IntegrationSys, 0);
                                 autoStartConnectors.RemoveAt(0);
                                 autoStartConnectors.Add(cnct);
-                                flag = true;
+                                startNow = true;
                             }
                         }
-                        if (flag)
+                        if (startNow)
                         {
                             cnct.DoStart();
                             if (cnct.Status == DeviceStatus.RUNNING)
@@ -241,7 +241,7 @@ namespace HardwareAgentAdmin
 
                     if (autoStartConnectors.Count > 0)
                     {
-                        autoStartTimer.Change(Settings.AutoStartInterval * 1000, -1);
+                        autoStartTimer.Change(Settings.AutoStartInterval * 1000, Timeout.Infinite);
                     }
                     else
                     {
@@ -256,7 +256,7 @@ namespace HardwareAgentAdmin
                     WriteOut(ex);
                     if (autoStartTimer != null)
                     {
-                        autoStartTimer.Change(-1, -1);
+                        autoStartTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     }
                 }
             });
@@ -278,28 +278,28 @@ namespace HardwareAgentAdmin
 
                 WriteOut("All connectors have had stop triggered.");
 
-                bool flag = true;
-                int num = 150;
-                int num2 = 0;
-                while (flag && num2++ < num)
+                bool anyStopping = true;
+                int maxWaits = 150;
+                int waits = 0;
+                while (anyStopping && waits++ < maxWaits)
                 {
-                    flag = false;
-                    foreach (ConnectorUC child2 in splConnectors.Children)
+                    anyStopping = false;
+                    foreach (ConnectorUC child in splConnectors.Children)
                     {
-                        if (child2.Status == DeviceStatus.STOPPING)
+                        if (child.Status == DeviceStatus.STOPPING)
                         {
-                            flag = true;
+                            anyStopping = true;
                             break;
                         }
                     }
 
-                    if (flag)
+                    if (anyStopping)
                     {
                         Thread.Sleep(200);
                     }
                 }
 
-                if (num2 >= num)
+                if (waits >= maxWaits)
                 {
                     WriteOut("Connectors timed out while stopping");
                 }
@@ -335,15 +335,15 @@ namespace HardwareAgentAdmin
                     }
                 }
 
-                if (int.TryParse(Settings.OrganizationSys, out int result))
+                if (int.TryParse(Settings.OrganizationSys, out int orgSys))
                 {
                     splConnectors.Children.Clear();
                     if (Settings.LogLevel == "4")
                     {
-                        WriteOut("Attempting to load Hardware Integrations for orgSys " + result);
+                        WriteOut("Attempting to load Hardware Integrations for orgSys " + orgSys);
                     }
 
-                    availableIntegrations = BLHardwareIntegration.LoadHardwareIntegrationsSummary(result, false);
+                    availableIntegrations = BLHardwareIntegration.LoadHardwareIntegrationsSummary(orgSys, false);
                     if (Settings.LogLevel == "4" && availableIntegrations.Count == 0)
                     {
                         WriteOut("No Integrations returned.");
@@ -361,7 +361,7 @@ namespace HardwareAgentAdmin
 
                     if (Settings.LogLevel == "4")
                     {
-                        WriteOut("Successfully loaded Hardware Integrations for orgSys " + result + ": " + string.Join(", ", availableIntegrations.Select((HardwareIntegrationSummary integration) => integration.IntegrationName)));
+                        WriteOut("Successfully loaded Hardware Integrations for orgSys " + orgSys + ": " + string.Join(", ", availableIntegrations.Select(integration => integration.IntegrationName)));
                     }
                 }
                 else
@@ -471,7 +471,7 @@ namespace HardwareAgentAdmin
                 {
                     if (listener == null)
                     {
-                        InitListener(LogFilePath, 52428800, 2);
+                        InitListener(LogFilePath, logFileSize, logPiecesCount);
                     }
                     listener.WriteLine(message);
                 }
@@ -491,7 +491,7 @@ namespace HardwareAgentAdmin
                 {
                     if (listener == null)
                     {
-                        InitListener(LogFilePath, 52428800, 2);
+                        InitListener(LogFilePath, logFileSize, logPiecesCount);
                     }
                     listener.WriteLine(ex);
                 }
@@ -503,7 +503,7 @@ namespace HardwareAgentAdmin
             Console.WriteLine(ex.ToStringRecursive());
         }
 
-        public void InitListener(string filePath, int maxFileSize = 52428800, int maxFileCount = 5)
+        public void InitListener(string filePath, int maxFileSize = logFileSize, int maxFileCount = 5)
         {
             if (listener != null && source != null)
             {
