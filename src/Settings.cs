@@ -284,7 +284,7 @@ namespace HardwareAgentAdmin
         internal bool GetAutoStartup(string integrationSys)
         {
             // Missing keys and any value other than "true", in any case, mean no auto-start.
-            if (settingsObj.Settings.ContainsKey(integrationSys + "_Auto") && settingsObj.Settings[integrationSys + "_Auto"].ToString().ToLower().Equals("true"))
+            if (settingsObj.Settings.ContainsKey(integrationSys + "_Auto") && settingsObj.Settings[integrationSys + "_Auto"].ToLower().Equals("true"))
             {
                 return true;
             }
@@ -328,8 +328,7 @@ namespace HardwareAgentAdmin
             string text = File.ReadAllText(newCmnFileName);
             // The file's content is not checked. An empty or "null" JSON file leaves settingsObj
             // null.
-            HAASettings settings = JsonConvert.DeserializeObject<HAASettings>(text);
-            settingsObj = settings;
+            settingsObj = JsonConvert.DeserializeObject<HAASettings>(text);
         }
     }
 }
