@@ -283,17 +283,17 @@ namespace HardwareAgentAdmin
                             LastSentEmail = DateTime.Now;
                             try
                             {
-                                using (var MyMail = new System.Net.Mail.SmtpClient(Settings.SmtpServer))
-                                using (System.Net.Mail.MailMessage Message = new System.Net.Mail.MailMessage())
+                                using (var smtpClient = new System.Net.Mail.SmtpClient(Settings.SmtpServer))
+                                using (System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage())
                                 {
-                                    MyMail.UseDefaultCredentials = false;
-                                    MyMail.Credentials = new System.Net.NetworkCredential(Settings.SmtpUsername, Settings.SmtpPassword);
-                                    MyMail.EnableSsl = true;
-                                    Message.From = new System.Net.Mail.MailAddress("alerts@sytaria.com");
-                                    Message.To.Add(Settings.SmtpUsername);
-                                    Message.Body = message;
-                                    Message.Subject = "Hardware Device Error";
-                                    MyMail.Send(Message);
+                                    smtpClient.UseDefaultCredentials = false;
+                                    smtpClient.Credentials = new System.Net.NetworkCredential(Settings.SmtpUsername, Settings.SmtpPassword);
+                                    smtpClient.EnableSsl = true;
+                                    mailMessage.From = new System.Net.Mail.MailAddress("alerts@sytaria.com");
+                                    mailMessage.To.Add(Settings.SmtpUsername);
+                                    mailMessage.Body = message;
+                                    mailMessage.Subject = "Hardware Device Error";
+                                    smtpClient.Send(mailMessage);
                                 }
                             }
                             catch (Exception mailEx)
